@@ -45,7 +45,7 @@ public sealed class HttpLicenseApi : ILicenseApi, IRemoteProApi, IDisposable
     }
 
     public Task<LicenseReply> ActivateAsync(
-        LicenseIdentity identity, string deviceName, long? replaceRef,
+        LicenseIdentity identity, string? deviceName, long? replaceRef,
         CancellationToken cancellationToken = default)
     {
         var body = Body(identity);
@@ -75,6 +75,48 @@ public sealed class HttpLicenseApi : ILicenseApi, IRemoteProApi, IDisposable
         body["name"] = name;
         return PostAsync("v1/devices/rename", body, cancellationToken);
     }
+
+    /// <summary>Set once the server answered that this code carries no Remote Pro.</summary>
+    public bool RemoteProUnavailable { get; set; }
+
+    // ---- Remote Pro ------------------------------------------------------
+
+    /// <summary>A 200 is the server taking the ping; a refusal throws like any other call.</summary>
+    public async Task<bool> PingAsync(string? token, CancellationToken cancellationToken = default)
+    {
+        await PostAsync("v1/remote/ping", Remote(token), cancellationToken).ConfigureAwait(false);
+        return true;
+    }
+
+    public Task ActiveDeviceAsync(string? token, RemoteProDeviceInfo device, CancellationToken cancellationToken = default)
+    {
+        var body = Remote(token);
+        body["displayName"] = device.DisplayName;
+        body["platform"] = device.Platform;
+        body["deviceRef"] = device.DeviceRef;
+        body["sharedKey"] = device.SharedKey;
+        return PostAsync("v1/remote/device", body, cancellationToken);
+    }
+
+    public Task ActiveDevicesAsync(string? token, CancellationToken cancellationToken = default)
+        => PostAsync("v1/remote/devices", Remote(token), cancellationToken);
+
+    public Task ServerPathsAsync(string? token, bool theaterOnly = false, CancellationToken cancellationToken = default)
+    {
+        var body = Remote(token);
+        body["theaterOnly"] = theaterOnly;
+        return PostAsync("v1/remote/paths", body, cancellationToken);
+    }
+
+    /// <summary>The Remote Pro presence of this installation, unlike the device-grant call below.</summary>
+    public Task PresenceAsync(string? token, string installationSecret, CancellationToken cancellationToken = default)
+    {
+        var body = Remote(token);
+        body["installSecret"] = installationSecret;
+        return PostAsync("v1/remote/presence", body, cancellationToken);
+    }
+
+    private static JsonObject Remote(string? token) => new() { ["token"] = token };
 
     /// <summary>Releases the underlying HTTP handler and its connection pool.</summary>
     public void Dispose() => _http.Dispose();
@@ -167,8 +209,8 @@ public sealed class HttpLicenseApi : ILicenseApi, IRemoteProApi, IDisposable
                     Ref(deviceNode["ref"]), Str(deviceNode, "name") ?? "", "", null, true);
                 // A device entry without a usable ref throws FormatException, which the catch
                 // below turns into unreachable.
-                var devices = node["devices"] is JsonArray array ? Devices(array) : null;
-                return new LicenseReply(token, device, devices, Int(node, "swapsLeft"), Int(node, "maxDevices"),
+                var listed = node["devices"] is JsonArray array ? Devices(array) : null;
+                return new LicenseReply(token, device, listed, Int(node, "swapsLeft"), Int(node, "maxDevices"),
                     node["removedSelf"] is JsonValue removed
                     && removed.TryGetValue<bool>(out var removedFlag) && removedFlag);
             }

@@ -45,10 +45,10 @@ public static class LicenseCode
         }
 
         string text = builder.ToString();
-        // Stripping the prefix cannot eat part of a bare code: U is not in the alphabet, so a
-        // valid 16-character code never starts with "SELVETIA". For example, "SAUA4KZ7M2QEF8VHJ9W" (19
+        // Stripping the prefix cannot eat part of a bare code: L and I are not in the alphabet, so a
+        // valid 16-character code never starts with "SELVETIA". For example, "SELVETIAA4KZ7M2QEF8VHJ9W" (24
         // characters) becomes 16.
-        if (text.StartsWith("SELVETIA", StringComparison.Ordinal)) text = text[3..];
+        if (text.StartsWith("SELVETIA", StringComparison.Ordinal)) text = text[8..];
         // Crockford's aliasing: an entered 1 (or I, or L) is the digit 1; 0 (or O, kept
         // out of the alphabet) is zero. After this nothing else is substituted.
         text = text.Replace('O', '0').Replace('I', '1').Replace('L', '1');

@@ -39,7 +39,7 @@ public static class LibraryMerge
             // A blank title shows the untitled text given.
             missing.Add(new MediaItem(type, id, details?.Title is { Length: > 0 } title ? title : untitled,
                 CatalogMerge.CategoryId(source, details?.CategoryId ?? ""), details?.ImageUrl ?? "",
-                extension) { Source = source });
+                extension, "", 0) { Source = source });
         }
         return missing;
     }

@@ -1,5 +1,4 @@
 using SelbeNor.Core.Diagnostics;
-using SelbeNor.Core.Favorites;
 
 namespace SelbeNor.Core.Xtream;
 

@@ -34,7 +34,7 @@ public sealed class XtreamException : Exception
     /// work - worded from the account state and carrying the account details.
     /// </summary>
     public XtreamException(AccountInfo account, AccountState state)
-        : base(AccountStatusText.Message(state, account.ExpiresAt)) =>
+        : base(AccountStatusText.Message(state, account.ExpiresAt, false)) =>
         (Account, State) = (account, state);
 
     /// <summary>
@@ -166,7 +166,7 @@ public static class XtreamParser
         // Unix seconds. Zero, negative, or non-integer text such as "1.7e9" means no expiry.
         long exp = Long(user, "exp_date");
         return new AccountInfo(
-            Active: active,
+            Authenticated: active,
             Status: status,
             ExpiresAt: exp > 0 ? DateTimeOffset.FromUnixTimeSeconds(exp) : null,
             MaxConnections: ConnectionLimit(user),
@@ -252,7 +252,7 @@ public static class XtreamParser
                 Id: id,
                 Name: Str(entry, "name", "Untitled").Trim(),
                 CategoryId: Str(entry, "category_id"),
-                Icon: Str(entry, iconField).Trim(),
+                ImageUrl: Str(entry, iconField).Trim(),
                 Extension: Str(entry, "container_extension", defaultExtension),
                 Rating: NormalizeRating(Str(entry, "rating")),
                 AddedAt: date)
@@ -292,10 +292,10 @@ public static class XtreamParser
         }
         // Where two fields are listed, the first non-blank one wins, e.g. plot over description.
         return new MediaInfo(
-            Description: FirstNonEmpty(Str(info, "plot"), Str(info, "description")),
-            Cover: FirstNonEmpty(Str(info, "movie_image"), Str(info, "cover_big")),
+            Plot: FirstNonEmpty(Str(info, "plot"), Str(info, "description")),
+            Poster: FirstNonEmpty(Str(info, "movie_image"), Str(info, "cover_big")),
             Genre: Str(info, "genre"),
-            Release: FirstNonEmpty(Str(info, "releasedate"), Str(info, "release_date")),
+            ReleaseDate: FirstNonEmpty(Str(info, "releasedate"), Str(info, "release_date")),
             Rating: NormalizeRating(Str(info, "rating")),
             Duration: Str(info, "duration"),
             Cast: FirstNonEmpty(Str(info, "cast"), Str(info, "actors")),
@@ -329,10 +329,10 @@ public static class XtreamParser
             string rating = NormalizeRating(Str(info, "rating"));
             // A runtime of "45" becomes "45 min/ep".
             meta = new MediaInfo(
-                Description: plot,
-                Cover: cover,
+                Plot: plot,
+                Poster: cover,
                 Genre: genre,
-                Release: release,
+                ReleaseDate: release,
                 Rating: rating,
                 Duration: string.IsNullOrEmpty(runtime) || runtime == "0" ? "" : runtime + " min/ep",
                 Cast: Str(info, "cast"),
@@ -432,7 +432,7 @@ public static class XtreamParser
                 Number: number,
                 Title: Str(item, "title", $"Episode {number}").Trim(),
                 Extension: Str(item, "container_extension", "mp4"),
-                Icon: icon,
+                ImageUrl: icon,
                 Plot: plot,
                 DurationSeconds: seconds)
             {

@@ -23,7 +23,7 @@ public sealed record MediaInfo(
     public Uri? TrailerUrl => TrailerLink.Parse(Trailer);
 
     /// <summary>Seek-scrub thumbnail sheets, when the server generates them.</summary>
-    public ThumbSheets Thumbs { get; init; }
+    public ThumbSheets? Thumbs { get; init; }
 
     /// <summary>The saga or collection this title belongs to — 0 and empty when it
     /// belongs to none.</summary>
