@@ -49,12 +49,17 @@ internal static class SetupProgram
     internal static IReadOnlyList<string> CopyApp(string source, string target)
     {
         source = Path.GetFullPath(source);
+        var installed = Path.TrimEndingDirectorySeparator(source).Equals(
+            Path.TrimEndingDirectorySeparator(Path.GetFullPath(target)), StringComparison.OrdinalIgnoreCase);
+        // Run from the install folder, what it owns is what the manifest already says, never the
+        // user's files that sit beside it.
+        if (installed && OwnedInstallation.ReadFiles(target) is { Count: > 0 } owned) return owned;
         var files = Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories)
             .Select(file => Path.GetRelativePath(source, file))
             .Where(file => !file.Equals(OwnedInstallation.ManifestName, StringComparison.OrdinalIgnoreCase))
             .ToList();
         Directory.CreateDirectory(target);
-        if (!Path.TrimEndingDirectorySeparator(source).Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(target)), StringComparison.OrdinalIgnoreCase))
+        if (!installed)
         {
             foreach (var file in files)
             {
