@@ -27,3 +27,20 @@ public sealed class PointAt(string address) : DelegatingHandler(new SocketsHttpH
         return base.SendAsync(request, ct);
     }
 }
+
+/// <summary>A clock the test moves: the wall time and the time since boot apart, in a UTC zone.</summary>
+public sealed class FakeTime(DateTimeOffset start) : TimeProvider
+{
+    public DateTimeOffset Wall { get; set; } = start;
+    public TimeSpan Uptime { get; set; } = TimeSpan.FromHours(1);
+    public override DateTimeOffset GetUtcNow() => Wall;
+    public override long GetTimestamp() => Uptime.Ticks;
+    public override long TimestampFrequency => TimeSpan.TicksPerSecond;
+    public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Utc;
+
+    public void Advance(TimeSpan by)
+    {
+        Wall += by;
+        Uptime += by;
+    }
+}
