@@ -7,7 +7,7 @@ namespace SelbeNor.Core.Networking;
 /// then a handler that resolves and connects by itself.</summary>
 public static class NetworkRuntime
 {
-    private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(15);
+    private static readonly TimeSpan DefaultConnectTimeout = TimeSpan.FromSeconds(15);
 
     /// <summary>Asked only when the operating system's DNS cannot find a name.</summary>
     private static readonly Lazy<CloudflareDnsResolver> SecureDns = new(() => new CloudflareDnsResolver());
@@ -24,7 +24,7 @@ public static class NetworkRuntime
         WrapHandler(new SocketsHttpHandler
         {
             AllowAutoRedirect = false,
-            ConnectTimeout = connectTimeout ?? ConnectTimeout,
+            ConnectTimeout = connectTimeout ?? DefaultConnectTimeout,
             AutomaticDecompression = DecompressionMethods.All,
             ConnectCallback = async (context, ct) => await ConnectAddressesAsync(
                 await ResolveAsync(context.DnsEndPoint.Host, secureDns, ct).ConfigureAwait(false),
