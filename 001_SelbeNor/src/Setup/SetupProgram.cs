@@ -21,7 +21,7 @@ internal static class SetupProgram
         }
         catch (Exception error)
         {
-            Show(silent, SetupText.T("Setup could not finish: ", "تعذّر إكمال الإعداد: ") + error.Message, failed: true);
+            Show(silent, SetupText.T("Setup could not finish: ", "تعذّر إكمال الإعداد: ") + SetupText.Ltr(error.Message), failed: true);
             return 1;
         }
     }
@@ -87,9 +87,11 @@ internal static class SetupProgram
                 return 1;
             }
         }
+        // The delayed delete is set up first, so that a refused one leaves the entry and the
+        // shortcuts to remove the files by.
+        if (installed is not null) InstallInfo.DeleteFolderAfterExit(installed.Directory);
         InstallInfo.DeleteShortcuts();
         InstallInfo.Unregister();
-        if (installed is not null) InstallInfo.DeleteFolderAfterExit(installed.Directory);
         Show(silent, SetupText.T($"{InstallInfo.AppName} was removed.", $"تمت إزالة {InstallInfo.AppName}."));
         return 0;
     }

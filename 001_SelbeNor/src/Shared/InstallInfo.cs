@@ -59,7 +59,7 @@ internal static class InstallInfo {
         key.SetValue("InstallLocation", directory);
         key.SetValue("UninstallString", $"\"{exe}\" --uninstall");
         key.SetValue("QuietUninstallString", $"\"{exe}\" --uninstall --silent");
-        key.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
+        key.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture));
         // EstimatedSize is a DWORD in kilobytes. For example, 5,368,709,120 bytes becomes
         // 5,242,880; larger sizes are capped at int.MaxValue.
         key.SetValue("EstimatedSize", (int)Math.Min(int.MaxValue, sizeBytes / 1024), RegistryValueKind.DWord);
