@@ -10,7 +10,7 @@ namespace SelbeNor.Stubs;
 internal static class PanelStub
 {
     /// <summary>Status words a panel uses for an account it no longer serves.</summary>
-    private static readonly string[] Refused = ["Expired", "Disabled", "Banned"];
+    internal static readonly string[] Refused = ["Expired", "Disabled", "Banned"];
 
     public static IResult Answer(HttpContext http, JsonObject data)
     {

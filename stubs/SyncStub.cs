@@ -21,7 +21,7 @@ internal sealed class SyncStub(JsonObject data)
         if (account is null || (string?)account["password"] != (string?)body["password"]) return Results.StatusCode(401);
         // A provider that never set up sync has no such endpoint.
         if ((bool?)account["providerSync"] == false) return Results.NotFound();
-        if ((string?)account["status"] is "Expired" or "Disabled" or "Banned") return Results.StatusCode(403);
+        if (PanelStub.Refused.Contains((string?)account["status"])) return Results.StatusCode(403);
         return Exchange("provider|" + (string?)body["username"], body);
     }
 

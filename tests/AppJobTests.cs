@@ -18,13 +18,14 @@ public sealed class AppJobTests
         File.WriteAllText(download.File("libvlc/core.dll"), "library");
         File.WriteAllText(install.File("user-notes.txt"), "mine");
 
-        var owned = SetupProgram.CopyApp(download.Path, install.Path);
+        SetupProgram.CopyApp(download.Path, install.Path);
+        var owned = OwnedInstallation.ReadFiles(install.Path);
         Assert.Equal(["libvlc/core.dll", InstallInfo.ExeName], owned);
         Assert.Equal("library", File.ReadAllText(install.File("libvlc/core.dll")));
         Assert.Equal(7, InstallInfo.DirectorySize(install.File("libvlc")));
         Assert.Equal(0, InstallInfo.DirectorySize(download.File("missing")));
         // Run again from the installed copy, nothing is copied and the manifest stays the same.
-        Assert.Equal(owned, SetupProgram.CopyApp(install.Path, install.Path));
+        SetupProgram.CopyApp(install.Path, install.Path);
         Assert.Equal(owned, OwnedInstallation.ReadFiles(install.Path));
     }
 

@@ -44,16 +44,16 @@ internal static class SetupProgram
 
     /// <summary>
     /// Copies the app's own folder into the install folder, unless it already runs from there, and
-    /// writes the manifest of what it owns there. Returns the owned files.
+    /// writes the manifest of what it owns there.
     /// </summary>
-    internal static IReadOnlyList<string> CopyApp(string source, string target)
+    internal static void CopyApp(string source, string target)
     {
         source = Path.GetFullPath(source);
         var installed = Path.TrimEndingDirectorySeparator(source).Equals(
             Path.TrimEndingDirectorySeparator(Path.GetFullPath(target)), StringComparison.OrdinalIgnoreCase);
         // Run from the install folder, what it owns is what the manifest already says, never the
         // user's files that sit beside it.
-        if (installed && OwnedInstallation.ReadFiles(target) is { Count: > 0 } owned) return owned;
+        if (installed && OwnedInstallation.ReadFiles(target).Count > 0) return;
         var files = Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories)
             .Select(file => Path.GetRelativePath(source, file))
             .Where(file => !file.Equals(OwnedInstallation.ManifestName, StringComparison.OrdinalIgnoreCase))
@@ -69,7 +69,6 @@ internal static class SetupProgram
             }
         }
         OwnedInstallation.WriteFiles(target, files);
-        return OwnedInstallation.ReadFiles(target);
     }
 
     private static int Uninstall(bool silent)
