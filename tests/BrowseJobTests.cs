@@ -78,6 +78,9 @@ public sealed class BrowseJobTests
         Assert.Equal("S02E05", EpisodeLabels.Code(2, 5));
         Assert.Equal("S2:E5", EpisodeLabels.ShortCode(2, 5));
         Assert.Equal((2, 5), EpisodeLabels.SeasonAndEpisode("S02E05 - Pilot"));
+        // Digits of another script are no code and no season, and never a crash.
+        Assert.Null(EpisodeLabels.SeasonAndEpisode("S02E٠٥ - Pilot"));
+        Assert.Equal("الموسم ٣", EpisodeLabels.ForCard("الموسم ٣", "Show", arabic: true));
         Assert.Equal("Continue: S1 · E5", DetailLabels.SeriesPrimary(SeriesPlayKind.Continue, 1, 5, false));
         Assert.Equal("تشغيل", DetailLabels.SeriesPrimary(SeriesPlayKind.Play, 1, 0, true));
         Assert.Equal("1:02:05", DetailLabels.Clock(3_725_000));

@@ -104,6 +104,7 @@ public sealed class NetworkingRuleTests(StubFixture stub) : IClassFixture<StubFi
             "/player_api.php" => Redirect("http://other.example/player_api.php"),
             "/secure" => Redirect("http://tv.example/plain"),
             "/loop" => Redirect("/loop"),
+            "/art.png" => Redirect("http://cdn.example/img/art.png"),
             _ => new HttpResponseMessage(HttpStatusCode.OK),
         });
         using var client = new HttpClient(new IdentityHttpHandler(store, moved));
@@ -111,6 +112,11 @@ public sealed class NetworkingRuleTests(StubFixture stub) : IClassFixture<StubFi
         await Assert.ThrowsAsync<HttpRequestException>(() => client.GetAsync("http://tv.example/player_api.php?username=u"));
         await Assert.ThrowsAsync<HttpRequestException>(() => client.GetAsync("https://tv.example/secure"));
         await Assert.ThrowsAsync<HttpRequestException>(() => client.GetAsync("http://tv.example/loop"));
+        // Credentials stay with the server they were sent to.
+        using var signed = new HttpRequestMessage(HttpMethod.Get, "http://tv.example/art.png") { Headers = { { "Authorization", "Basic dTpw" }, { "Cookie", "session=1" } } };
+        var hop = (await client.SendAsync(signed)).RequestMessage!;
+        Assert.Equal("cdn.example", hop.RequestUri!.Host);
+        Assert.False(hop.Headers.Contains("Authorization") || hop.Headers.Contains("Cookie"));
     }
 
     private static HttpResponseMessage Json(HttpStatusCode status, string body) =>

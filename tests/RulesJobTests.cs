@@ -66,7 +66,7 @@ public sealed class RulesJobTests
         Assert.Equal(0, MotionTokens.EaseEnter.Evaluate(-1));
         Assert.Equal(1, MotionTokens.EaseEnter.Evaluate(2));
         Assert.InRange(MotionTokens.EaseStandard.Evaluate(0.5), 0.5, 1);
-        Assert.Equal(0.37, SpringCurve.SettleSeconds(MotionTokens.SpringDefault), 2);
+        Assert.Equal(0.41, SpringCurve.SettleSeconds(MotionTokens.SpringDefault), 2);
         Assert.Equal(1, SpringCurve.Normalized(MotionTokens.SpringSettle, 1));
         Assert.InRange(SpringCurve.Value(MotionTokens.SpringSettle, 5), 0.999, 1);
 

@@ -106,8 +106,8 @@ public static class SpringCurve
     /// <summary>Seconds until the response settles within <paramref name="tolerance"/>.</summary>
     public static double SettleSeconds(SpringSpec spring, double tolerance = 0.01)
     {
-        // For SpringDefault at tolerance 0.01, the underdamped bound gives ln 100 / 12.57 ≈ 0.37
-        // s.
+        // For SpringDefault at tolerance 0.01, the underdamped bound gives ln(100 / 0.6) / 12.57 ≈
+        // 0.41 s.
         var omega = 2 * Math.PI / spring.Response;
         var zeta = Math.Clamp(spring.DampingFraction, 0.05, 1);
         if (zeta >= 0.999)
@@ -118,8 +118,8 @@ public static class SpringCurve
             while (t < 5 && Math.Exp(-omega * t) * (1 + omega * t) > tolerance) t += 0.001;
             return t;
         }
-        // 1 - e^{-zeta w t}(...) >= 1 - e^{-zeta w t}; settled once e^{-zeta w t} <= tol.
-        return Math.Log(1 / tolerance) / (zeta * omega);
+        // |1 - value| <= e^{-zeta w t} / sqrt(1 - zeta^2); settled once that bound is <= tol.
+        return Math.Log(1 / (tolerance * Math.Sqrt(1 - zeta * zeta))) / (zeta * omega);
     }
 
     /// <summary>

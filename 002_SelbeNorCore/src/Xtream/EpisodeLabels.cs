@@ -11,10 +11,10 @@ public static class EpisodeLabels
     /// <summary>
     /// Optional S plus 1–3 digits, required E plus 1–4 digits not followed by another digit, then
     /// an optional separator. "S02E05 - Pilot" gives 2, 5 and rest "Pilot". "E12345" does not
-    /// match.
+    /// match, and neither do digits of another script, which int.Parse would refuse.
     /// </summary>
     private static readonly Regex LeadingCode = new(
-        @"^\s*(?:[Ss](\d{1,3})\s*)?[Ee](\d{1,4})(?!\d)\s*(?:[·•|:\-–—]\s*)?",
+        @"^\s*(?:[Ss]([0-9]{1,3})\s*)?[Ee]([0-9]{1,4})(?!\d)\s*(?:[·•|:\-–—]\s*)?",
         RegexOptions.Compiled);
 
     /// <summary>
@@ -142,7 +142,7 @@ public static class EpisodeLabels
         }
         var title = EpisodeTitles.Clean(rest, showName);
         // Checked only when no leading code matched.
-        if (code.Length == 0 && Regex.Match(title, @"^(?:Season|الموسم)\s+(\d{1,3})$", RegexOptions.IgnoreCase) is { Success: true } seasonOnly)
+        if (code.Length == 0 && Regex.Match(title, @"^(?:Season|الموسم)\s+([0-9]{1,3})$", RegexOptions.IgnoreCase) is { Success: true } seasonOnly)
         {
             // A season strip carries the season in its badge, not in its title.
             season = int.Parse(seasonOnly.Groups[1].Value, CultureInfo.InvariantCulture);

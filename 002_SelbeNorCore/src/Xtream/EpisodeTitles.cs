@@ -11,8 +11,10 @@ public static class EpisodeTitles
     {
         var cleaned = Whitespace.Replace(title ?? "", " ").Trim();
         var series = Whitespace.Replace(showName ?? "", " ").Trim();
-        // Case-insensitive prefix match. Any separator left behind is trimmed by the steps below.
-        if (series.Length > 0 && cleaned.StartsWith(series, StringComparison.OrdinalIgnoreCase))
+        // Case-insensitive prefix match that ends at a word boundary. Any separator left behind is
+        // trimmed by the steps below.
+        if (series.Length > 0 && cleaned.StartsWith(series, StringComparison.OrdinalIgnoreCase)
+            && (cleaned.Length == series.Length || !char.IsLetterOrDigit(cleaned[series.Length])))
             cleaned = cleaned[series.Length..];
         // The title can ALSO carry the episode's own code ("S1E3 - Start"), and a double
         // separator ("- -") left behind collapses — one clean title line reads as
