@@ -123,9 +123,10 @@ public static class ArabicSearch
             if (hay.StartsWith(_needle, StringComparison.Ordinal)) return 90;
 
             var index = hay.IndexOf(_needle, StringComparison.Ordinal);
-            // A prefix was already scored above. Any occurrence right after a space counts here,
-            // not only the first one.
-            if (hay.Contains(' ' + _needle, StringComparison.Ordinal)) return 80; // starts a word
+            // Index 0 was already scored as a prefix above, so at - 1 is in range here. Every
+            // occurrence is checked, not only the first.
+            for (var at = index; at > 0; at = hay.IndexOf(_needle, at + 1, StringComparison.Ordinal))
+                if (hay[at - 1] == ' ') return 80;                        // starts a word
             if (index >= 0) return 70;                                    // contained
 
             // Only multi-word queries reach this tier; a single word was already tested by
