@@ -74,7 +74,7 @@ public sealed class FavoriteDetails
     {
         // Keeps only the part after the last '~': "a~b~7" gives "7". An id without '~' is kept
         // whole.
-        var at = item.CategoryId.LastIndexOf('~');
+        var at = item.CategoryId.LastIndexOf(CatalogMerge.Separator);
         return new FavoriteDetails
         {
             Title = item.Name,

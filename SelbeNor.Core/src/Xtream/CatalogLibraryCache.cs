@@ -258,7 +258,7 @@ public class CatalogLibraryCache
         var state = AccountStatusRules.Classify(account, DateTimeOffset.UtcNow);
         throw AccountStatusRules.IsSubscriptionProblem(state)
             ? new XtreamException(account, state)
-            : new XtreamException("Your saved connection is no longer authorized. Check your connection details in Settings.");
+            : new XtreamException(XtreamClient.SessionRevokedMessage);
     }
 
     private async Task RefreshAsync(CancellationToken token,

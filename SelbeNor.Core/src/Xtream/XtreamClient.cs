@@ -426,7 +426,7 @@ public sealed class XtreamClient : IDisposable
         string T(string en, string ar) => arabic ? ar : en;
         // A missing RetryAfter means 60; 1.2 s rounds up to 2; anything under a second, zero
         // included, shows as 1.
-        static double WaitSeconds(XtreamHttpException limited) => Math.Max(1, Math.Ceiling((limited.RetryAfter ?? TimeSpan.FromMinutes(1)).TotalSeconds));
+        static double WaitSeconds(XtreamHttpException limited) => Math.Max(1, Math.Ceiling((limited.RetryAfter ?? OriginCooldowns.DefaultWait).TotalSeconds));
         if (ServerEndpoint.IsDnsFailure(exception)) return T(UnreachableMessage, UnreachableArabic);
         return exception switch
         {
