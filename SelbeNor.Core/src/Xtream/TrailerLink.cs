@@ -30,8 +30,8 @@ public static partial class TrailerLink
     public static Uri Search(string? title)
     {
         // Only one leading tag is removed. Example: `EN - FR | X` keeps `FR | X`.
-        string quest = LanguageTag().Replace(title ?? "", "").Trim();
-        string terms = quest.Length > 0 ? $"{quest} trailer" : "trailer";
+        string query = LanguageTag().Replace(title ?? "", "").Trim();
+        string terms = query.Length > 0 ? $"{query} trailer" : "trailer";
         return new Uri("https://www.youtube.com/results?search_query=" + Uri.EscapeDataString(terms));
     }
 

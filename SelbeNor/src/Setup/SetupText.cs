@@ -1,9 +1,8 @@
 using System;
 using System.Globalization;
 using System.Windows;
+using System.Windows.Markup;
 using SelbeNor.Core.Localization;
-using MarkupExtension = System.Windows.Markup.MarkupExtension;
-using MarkupExtensionReturnType = System.Windows.Markup.MarkupExtensionReturnTypeAttribute;
 
 namespace SelbeNor.Setup;
 
