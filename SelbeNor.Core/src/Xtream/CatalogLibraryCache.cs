@@ -290,7 +290,7 @@ public class CatalogLibraryCache
                     {
                         token.ThrowIfCancellationRequested();
                         progress?.Report(new CatalogRefreshProgress(Interlocked.Increment(ref completed), type));
-                        return (Type: type, Error: (string?)error.Message, Arabic: XtreamClient.DescribeArabic(error));
+                        return (Type: type, Error: error.Message, Arabic: XtreamClient.DescribeArabic(error));
                     }
                 })).ConfigureAwait(false);
             token.ThrowIfCancellationRequested();

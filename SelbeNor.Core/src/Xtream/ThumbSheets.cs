@@ -40,7 +40,7 @@ public sealed record ThumbSheets(
         // Math.Max keeps the upper bound at 0 or more when there are no sheets, which Math.Clamp
         // requires. Example: a 10 s interval at 25,000 ms gives frame 2.
         return (int)Math.Clamp(
-            (long)Math.Floor(position / 1000.0 / IntervalSeconds), 0L, (long)Math.Max(0, LastFrame));
+            (long)Math.Floor(position / 1000.0 / IntervalSeconds), 0L, Math.Max(0, LastFrame));
     }
 
     public int SheetIndex(int frame) => Math.Max(0, frame) / FramesPerSheet;

@@ -65,8 +65,7 @@ public static partial class TrailerLink
             return null;                        // only YouTube hosts are accepted
         }
         // Port -1 drops the port, so an http link moved to https does not keep port 80.
-        var result = new UriBuilder(uri) { Scheme = Uri.UriSchemeHttps, Port = -1, Host = host };
-        return result.Uri;
+        return new UriBuilder(uri) { Scheme = Uri.UriSchemeHttps, Port = -1, Host = host }.Uri;
     }
 
     // The bare id behind any accepted shape (`JzMp1ZJmBdY`), or null - guarded by

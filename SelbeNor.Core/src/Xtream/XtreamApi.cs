@@ -322,18 +322,13 @@ public static class XtreamParser
         if (TryObject(root, "info", out JsonElement info))
         {
             string runtime = Str(info, "episode_run_time");
-            string plot = Str(info, "plot");
-            string cover = Str(info, "cover");
-            string genre = Str(info, "genre");
-            string release = FirstNonEmpty(Str(info, "releaseDate"), Str(info, "release_date"));
-            string rating = NormalizeRating(Str(info, "rating"));
             // A runtime of "45" becomes "45 min/ep".
             meta = new MediaInfo(
-                Plot: plot,
-                Poster: cover,
-                Genre: genre,
-                ReleaseDate: release,
-                Rating: rating,
+                Plot: Str(info, "plot"),
+                Poster: Str(info, "cover"),
+                Genre: Str(info, "genre"),
+                ReleaseDate: FirstNonEmpty(Str(info, "releaseDate"), Str(info, "release_date")),
+                Rating: NormalizeRating(Str(info, "rating")),
                 Duration: string.IsNullOrEmpty(runtime) || runtime == "0" ? "" : runtime + " min/ep",
                 Cast: Str(info, "cast"),
                 Director: Str(info, "director"),

@@ -282,7 +282,7 @@ public sealed class XtreamClient : IDisposable
                     // the next address.
                     Log.Warn("api", "another address of the server did not answer (" + candidateFailure.GetType().Name + ")");
                 }
-                catch (Exception candidateFailure) when (!ct.IsCancellationRequested)
+                catch (Exception) when (!ct.IsCancellationRequested)
                 {
                     // The candidate path answered: what came back IS a server answer, not a path failure.
                     _addresses.UseWorking(credentials, candidate);
